@@ -1,0 +1,6 @@
+namespace EvvoFen.Protocol;
+
+public interface ICertificateHandler
+{
+    HandlerResult GetCertificate(string svcName);
+}

@@ -1,0 +1,8 @@
+using EvvoFen.Contracts;
+
+namespace EvvoFen.Protocol;
+
+public interface ISigningHandler
+{
+    HandlerResult Sign(objFile data, string appCode, string svcName);
+}

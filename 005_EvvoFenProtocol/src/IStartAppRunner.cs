@@ -1,0 +1,6 @@
+namespace EvvoFen.Protocol;
+
+public interface IStartAppRunner
+{
+    void Start(string decodedPath);
+}

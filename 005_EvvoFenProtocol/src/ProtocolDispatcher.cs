@@ -1,0 +1,238 @@
+using System.Text;
+using JsonSerializer = System.Text.Json.JsonSerializer;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using EvvoFen.Contracts;
+
+namespace EvvoFen.Protocol;
+
+public sealed class HandlerResult
+{
+    public string Status { get; }
+    public string Description { get; }
+    public objOuput? Data { get; }
+    public objChungThu? Cert { get; }
+
+    public HandlerResult(string status, string description, objOuput? data = null, objChungThu? cert = null)
+    {
+        Status = status;
+        Description = description;
+        Data = data;
+        Cert = cert;
+    }
+}
+
+public sealed class ProtocolDispatcher
+{
+    private readonly ISigningHandler _signingHandler;
+    private readonly ICertificateHandler _certificateHandler;
+    private readonly IPreviewHandler _previewHandler;
+    private readonly IStartAppRunner _startAppRunner;
+    private readonly IInvoiceIntegrationHandler _invoiceIntegrationHandler;
+    private readonly ILogger _logger;
+
+    public ProtocolDispatcher(
+        ISigningHandler signingHandler,
+        ICertificateHandler certificateHandler,
+        IPreviewHandler previewHandler,
+        IStartAppRunner startAppRunner,
+        IInvoiceIntegrationHandler invoiceIntegrationHandler,
+        ILogger<ProtocolDispatcher>? logger = null)
+    {
+        _signingHandler = signingHandler;
+        _certificateHandler = certificateHandler;
+        _previewHandler = previewHandler;
+        _startAppRunner = startAppRunner;
+        _invoiceIntegrationHandler = invoiceIntegrationHandler;
+        _logger = logger ?? NullLogger<ProtocolDispatcher>.Instance;
+    }
+
+    public string? Dispatch(string requestJson, string path)
+    {
+        var currentPath = (path ?? string.Empty).Split('?')[0];
+        var svcName = "";
+
+        try
+        {
+            if (string.IsNullOrEmpty(requestJson))
+                return BuildError(currentPath, "error", "Dữ liệu đầu vào chưa có!", svcName);
+
+            if (currentPath == "/")
+                return DispatchRoot(requestJson, currentPath, ref svcName);
+
+            return DispatchAuth(requestJson, currentPath, svcName);
+        }
+        catch (Exception ex)
+        {
+            _logger.Log(LogLevel.Error, new EventId(0, "DISPATCH_ERROR"), ex,
+                "[{Svc}][{ReasonCode}] dispatch lỗi", svcName, "DISPATCH_ERROR");
+            return BuildError(currentPath, "error", MapExceptionMessage(ex), svcName);
+        }
+    }
+
+    private string? DispatchRoot(string requestJson, string currentPath, ref string svcName)
+    {
+        var input = JsonConvert.DeserializeObject<objInput>(requestJson);
+        if (input == null)
+            return BuildError(currentPath, "error", "Dữ liệu đầu vào không hợp lệ!", svcName);
+        if (string.IsNullOrWhiteSpace(input.AppCode))
+            return BuildError(currentPath, "error", "Mã ứng dụng chưa có!", svcName);
+
+        svcName = input.SvcName ?? "";
+
+        var svc = svcName;
+        switch (svcName)
+        {
+            case "Sign":
+            {
+                var r = _signingHandler.Sign(input.Data!, input.AppCode!, svcName);
+                return BuildSuccess(svcName, r);
+            }
+            case "GetCertificate":
+            {
+                var r = _certificateHandler.GetCertificate(svcName);
+                return BuildGetCertificate(currentPath, svcName, r);
+            }
+            case "viewInvoice":
+                return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.ViewInvoice(input.Data!, input.AppCode!, svc));
+            case "printFileHtml":
+                return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.PrintFileHtml(svc, input.Data!));
+            case "convertToPdf":
+                return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.ConvertToPdf(input.Data!, input.AppCode!, svc));
+            case "StartApp":
+            {
+                string? startError = null;
+                try
+                {
+                    var decodedPath = DecodeBase64Ascii(input.PathStartApp ?? "");
+                    _startAppRunner.Start(decodedPath);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Log(LogLevel.Warning, new EventId(0, "STARTAPP_FAILED"), ex,
+                        "[StartApp][{ReasonCode}] không mở được ứng dụng", "STARTAPP_FAILED");
+                    startError = BuildError(currentPath, "success", "Ứng dụng không tồn tại", svcName);
+                }
+                return startError;
+            }
+            default:
+                return BuildError(currentPath, "error", "Dữ liệu đầu vào không hợp lệ!", svcName);
+        }
+    }
+
+    private string? DispatchAuth(string requestJson, string currentPath, string svcName)
+    {
+        var obj = JObject.Parse(requestJson);
+        var auth = (string?)obj["authorization"] ?? "";
+        if (string.IsNullOrEmpty(auth))
+            return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
+
+        try
+        {
+            var decoded = DecodeBase64Ascii(auth);
+            var parts = decoded.Split(':');
+            if (parts.Length != 2)
+                return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
+
+            var username = parts[0];
+            var password = parts[1];
+
+            if (currentPath is "/BelsaVex_exportInvoice" or "/BelsaVex_cancelInvoice")
+            {
+                _invoiceIntegrationHandler.SendInvoice(requestJson, username, password, currentPath.Replace("/", ""));
+                return null;
+            }
+
+            return BuildError(currentPath, "error", "Link ws không tồn tại", svcName);
+        }
+        catch
+        {
+            return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
+        }
+    }
+
+    private string LogPreviewErrorIfAny(string currentPath, string svcName, Func<HandlerResult> call)
+    {
+        HandlerResult result;
+        try
+        {
+            result = call();
+        }
+        catch (Exception ex)
+        {
+            _logger.Log(LogLevel.Warning, new EventId(0, "CONVERT_ERROR"), ex,
+                "[{Svc}][{ReasonCode}]", svcName, "CONVERT_ERROR");
+            return BuildError(currentPath, "error", MapExceptionMessage(ex), svcName);
+        }
+
+        if (result.Status != "success")
+        {
+            _logger.Log(LogLevel.Warning, new EventId(0, "CONVERT_ERROR"),
+                "[{Svc}][{ReasonCode}] {Desc}", svcName, "CONVERT_ERROR", result.Description);
+        }
+        return BuildSuccess(svcName, result);
+    }
+
+    private static string BuildSuccess(string svcName, HandlerResult result)
+    {
+        return JsonSerializer.Serialize(new
+        {
+            svcName,
+            status = result.Status,
+            description = result.Description,
+            data = result.Data,
+            cert = result.Cert
+        });
+    }
+
+    private static string BuildGetCertificate(string currentPath, string svcName, HandlerResult result)
+    {
+        if (result.Status != "success")
+            return BuildError(currentPath, result.Status, result.Description, svcName);
+
+        return JsonSerializer.Serialize(new
+        {
+            svcName,
+            status = result.Status,
+            description = result.Description,
+            cert = result.Cert
+        });
+    }
+
+    private static string BuildError(string currentPath, string status, string description, string svcName)
+    {
+        if (currentPath == "/")
+        {
+            return JsonSerializer.Serialize(new
+            {
+                svcName,
+                status,
+                description
+            });
+        }
+
+        return JsonSerializer.Serialize(new
+        {
+            svcName = "ESIGN",
+            status,
+            description
+        });
+    }
+
+    private static string MapExceptionMessage(Exception ex)
+    {
+        if (ex.Message.Contains("Cannot find a smart card reader."))
+            return "Đơn vị chưa kết nối thiết bị (usb token) chữ ký số với máy tính.";
+        if (ex.Message.Contains("The action was cancelled by the user."))
+            return "";
+        return "Dữ liệu đầu vào không hợp lệ!";
+    }
+
+    private static string DecodeBase64Ascii(string value)
+    {
+        var bytes = Convert.FromBase64String(value);
+        return Encoding.ASCII.GetString(bytes);
+    }
+}
