@@ -36,7 +36,7 @@ internal static class Program
             "https://time-api.example/api/v1/time/utc",
             logger: loggerFactory.CreateLogger<ServerTimeProvider>());
         var signingService = new SigningService(certService, new ITextPdfSigner(imageDir),
-            signedXmlSigner: null,
+            xmlSigner: null,
             logger: loggerFactory.CreateLogger<SigningService>(), timeProvider: timeProvider);
 
         using var previewService = new PreviewService(null);

@@ -179,7 +179,7 @@ namespace EvvoFen.Signing
                     using (var external = new RsaExternalSignature(cert, digest))
                     {
                         var chain = BuildChain(cert);
-                        MakeSignature.SignDetached(appearance, external, chain, null, null, null, 0, CryptoStandard.CMS);
+                        MakeSignature.SignDetached(appearance, external, chain, null, null, null, 0, CryptoStandard.Cms);
                     }
                 }
             }
@@ -359,7 +359,7 @@ namespace EvvoFen.Signing
             }
 
             using var signature = new RsaExternalSignature(card, MapDigest(digestOID));
-            MakeSignature.SignDetached(sig, signature, chain, null, null, null, 0, CryptoStandard.CMS);
+            MakeSignature.SignDetached(sig, signature, chain, null, null, null, 0, CryptoStandard.Cms);
         }
 
         private static string MapDigest(string hashAlgorithm)
