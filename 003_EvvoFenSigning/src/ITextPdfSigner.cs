@@ -61,7 +61,7 @@ namespace EvvoFen.Signing
 
         /// <summary>
         /// Positions and texts the signature from a left-aligned PAGESIGN_ALL copy
-        /// stamped with the current time, then sets the same values on the
+        /// stamped with the signing time, then sets the same values on the
         /// caller's objFile before signing.
         /// </summary>
         private void SignForcedLeftAll(Stream input, Stream output, X509Certificate2 cert, DateTime dteSign, objFile objGoc)
@@ -76,7 +76,7 @@ namespace EvvoFen.Signing
                     var sig = stamper.SignatureAppearance;
                     var objCopia = new objFile { Alignment = "ALIGN_LEFT", PageSign = "PAGESIGN_ALL" };
                     SetSigPosition(sig, reader.AcroFields.GetSignatureNames().Count, reader, objCopia);
-                    SetSigText(sig, chain, DateTime.Now, objCopia);
+                    SetSigText(sig, chain, dteSign, objCopia);
                     objGoc.Alignment = "ALIGN_LEFT";
                     objGoc.PageSign = "PAGESIGN_ALL";
                     SetSigCryptoFromX509(sig, cert, chain, objGoc);
@@ -212,7 +212,7 @@ namespace EvvoFen.Signing
         {
             if (!AttemptConvertBool(obj.HideText))
             {
-                var fontPath = Path.Combine(Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.System))!.FullName, "Fonts");
+                var fontPath = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
                 var arial = BaseFont.CreateFont(Path.Combine(fontPath, "arial.ttf"), "Identity-H", true);
                 BaseFont.CreateFont(Path.Combine(fontPath, "times.ttf"), "Identity-H", true);
                 sig.SignDate = dteServer;
