@@ -33,7 +33,7 @@ internal static class Program
             logger: loggerFactory.CreateLogger<CertificateService>());
         var imageDir = Path.Combine(AppContext.BaseDirectory, "DataFiles", "Images");
         using var timeProvider = new ServerTimeProvider(
-            "https://time-api.example/api/v1/time/utc",
+            Environment.GetEnvironmentVariable("EVVOFEN_TIME_API_URL") ?? "https://time-api.example/api/v1/time/utc",
             logger: loggerFactory.CreateLogger<ServerTimeProvider>());
         var signingService = new SigningService(certService, new ITextPdfSigner(imageDir),
             xmlSigner: null,
