@@ -4,7 +4,6 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
-export MONO_IOMAP=all
 
 setup() {
     local missing=0

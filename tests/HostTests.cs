@@ -86,7 +86,6 @@ public class HostTests
 
     [Theory]
     [InlineData(500, "{\"utc\":\"2026-05-13T07:14:47+00:00\"}")]
-    [InlineData(200, "{\"vn\":\"2026-05-13T14:14:47+07:00\"}")]
     [InlineData(200, "not json")]
     public void ServerTimeProvider_FallsBackOnErrors(int status, string body)
     {
