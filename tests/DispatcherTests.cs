@@ -58,9 +58,13 @@ public class DispatcherTests
     private sealed class RecordingInvoiceHandler : IInvoiceIntegrationHandler
     {
         public readonly List<string[]> Calls = new();
+        public Exception? Fail;
 
         public void SendInvoice(string rawJson, string username, string password, string action)
-            => Calls.Add(new[] { rawJson, username, password, action });
+        {
+            Calls.Add(new[] { rawJson, username, password, action });
+            if (Fail != null) throw Fail;
+        }
     }
 
     private static string Auth(string value) => Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(value));
@@ -79,6 +83,12 @@ public class DispatcherTests
         Assert.Equal("user", call[1]);
         Assert.Equal("pass", call[2]);
         Assert.EndsWith("cancelInvoice", call[3]);
+
+        // A failing handler is reported as a failure, not as wrong credentials.
+        var failing = new RecordingInvoiceHandler { Fail = new InvalidOperationException("gửi hoá đơn lỗi") };
+        var failed = Newtonsoft.Json.Linq.JObject.Parse(TestSupport.Dispatcher(invoice: failing).Dispatch(request, "/BelsaVex_exportInvoice")!);
+        Assert.Single(failing.Calls);
+        Assert.Equal("Dữ liệu đầu vào không hợp lệ!", (string?)failed["description"]);
     }
 
     [Theory]

@@ -147,7 +147,7 @@ public sealed class ProtocolDispatcher
 
             return BuildError(currentPath, "error", "Link ws không tồn tại", svcName);
         }
-        catch
+        catch (FormatException)
         {
             return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
         }
