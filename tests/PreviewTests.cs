@@ -36,7 +36,7 @@ public class PreviewTests
         Assert.Equal(html, PreviewService.DecodeHtmlContent(TestSupport.ZlibBase64(html), 1024));
         Assert.Equal(html, PreviewService.DecodeHtmlContent(plain, 1024));
         Assert.Equal(html, PreviewService.DecodeHtmlContent(html, 1024));
-        // Past the cap the zlib path is dropped, and the bytes are read as plain base64 instead.
-        Assert.NotEqual(html, PreviewService.DecodeHtmlContent(TestSupport.ZlibBase64(html), 4));
+        // Past the cap the content is refused, not read again as plain base64.
+        Assert.Throws<InvalidOperationException>(() => PreviewService.DecodeHtmlContent(TestSupport.ZlibBase64(html), 4));
     }
 }

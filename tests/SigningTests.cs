@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using EvvoFen.Host;
@@ -170,8 +172,10 @@ public class SigningTests
 
         var found = rig.Sign("SOHOA");
         var unknown = rig.Sign("SOHOA", d => d["SerialNumber"] = "DEADBEEF");
+        var unregistered = rig.Sign("SOHOA", d => { d["isTT78"] = "1"; d["ListSerialNumber"] = "DEADBEEF"; });
 
         Assert.Equal("success", (string?)found["status"]);
+        Assert.Equal("success", (string?)unregistered["status"]);
         Assert.Equal("CONG TY TEST EVVOFEN", (string?)found["data"]!["UnitNameSign"]);
         Assert.Equal("Chưa chọn chữ ký số!", (string?)unknown["description"]);
         Assert.Equal(0, rig.Dialogs);
@@ -204,5 +208,59 @@ public class SigningTests
         Assert.Equal(time, signature.SignDate);
         Assert.Equal("SHA1", signature.GetHashAlgorithm());
         Assert.Equal("Test", signature.Reason);
+    }
+
+    [Fact]
+    public void PdfSigner_WithoutASignatureImage_StillSigns()
+    {
+        using var output = new MemoryStream();
+
+        new ITextPdfSigner().Sign(new MemoryStream(Convert.FromBase64String(TestSupport.PdfBase64(1))), output, Cert,
+            new DateTime(2025, 7, 8, 9, 10, 11), new EvvoFen.Contracts.objFile());
+
+        Assert.True(SignatureOf(output.ToArray(), out _).Verify());
+    }
+
+    /// <summary>Signs the element with the given Id, the KeyInfo holding <see cref="Cert"/> and then <paramref name="chainCert"/>.</summary>
+    private static void AppendXmlSignature(XmlDocument doc, string id, X509Certificate2 chainCert, string? prefix)
+    {
+        using var key = Cert.GetRSAPrivateKey()!;
+        var signedXml = new SignedXml(doc) { SigningKey = key };
+        signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
+        signedXml.AddReference(new Reference("#" + id) { DigestMethod = EncryptedXml.XmlEncSHA256Url });
+        var x509Data = new KeyInfoX509Data(Cert);
+        x509Data.AddCertificate(chainCert);
+        signedXml.KeyInfo.AddClause(x509Data);
+        signedXml.ComputeSignature();
+        var signature = (XmlElement)doc.DocumentElement!.LastChild!.AppendChild(doc.ImportNode(signedXml.GetXml(), true))!;
+        if (prefix == null) return;
+
+        // With the prefix the canonical SignedInfo changes, so its signature value is computed again.
+        signature.RemoveAttribute("xmlns");
+        foreach (XmlElement e in signature.SelectNodes("descendant-or-self::*")!) e.Prefix = prefix;
+        var signedInfo = new XmlDocument { PreserveWhitespace = true };
+        signedInfo.AppendChild(signedInfo.ImportNode(signature.FirstChild!, true));
+        signedInfo.DocumentElement!.SetAttribute("xmlns:" + prefix, SignedXml.XmlDsigNamespaceUrl);
+        var c14n = new XmlDsigC14NTransform();
+        c14n.LoadInput(signedInfo);
+        var digest = c14n.GetDigestedOutput(SHA256.Create());
+        signature.ChildNodes[1]!.InnerText = Convert.ToBase64String(key.SignHash(digest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+
+    [Fact]
+    public void VerifyXml_ChecksEachSignatureWithItsOwnCertificate()
+    {
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.LoadXml("<HDon><A Id=\"a\">1</A><B Id=\"b\">2</B><DSCKS/></HDon>");
+        var chainCert = TestSupport.LoadCert("expired-cert.pfx");
+        AppendXmlSignature(doc, "a", chainCert, "ds");
+        AppendXmlSignature(doc, "b", chainCert, null);
+        doc.SelectSingleNode("//B")!.InnerText = "3";
+
+        var results = new SignatureVerifier().Verify(Convert.ToBase64String(Encoding.UTF8.GetBytes(doc.OuterXml)), "xml");
+
+        // Last signature first: the altered B fails, the prefixed one over A holds.
+        Assert.Equal(new[] { false, true }, results.Select(r => r.signatureStatus));
+        Assert.All(results, r => Assert.Equal(Cert.SerialNumber, r.serialNumber));
     }
 }

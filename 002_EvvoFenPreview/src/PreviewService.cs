@@ -104,10 +104,14 @@ public sealed class PreviewService : IPreviewHandler, IDisposable
     {
         try
         {
-            // Any failure here, including exceeding the cap, drops to the plain base64 fallback.
+            // Any failure here but exceeding the cap drops to the plain base64 fallback.
             using var ms = new MemoryStream(Convert.FromBase64String(content!));
             using var zlib = new ZLibStream(ms, CompressionMode.Decompress);
             return ReadAllTextCapped(zlib, maxBytes, Encoding.UTF8);
+        }
+        catch (InvalidOperationException)
+        {
+            throw;
         }
         catch
         {

@@ -113,11 +113,11 @@ namespace EvvoFen.Signing
                         {
                             sig.Image = Image.GetInstance(File.ReadAllBytes(imagePath!));
                         }
-
-                        SetSigText(sig, chain, dteSign, obj);
-                        SetSigPosition(sig, reader.AcroFields.GetSignatureNames().Count, reader, obj);
-                        SetSigCryptoFromX509(sig, cert, chain, obj);
                     }
+
+                    SetSigText(sig, chain, dteSign, obj);
+                    SetSigPosition(sig, reader.AcroFields.GetSignatureNames().Count, reader, obj);
+                    SetSigCryptoFromX509(sig, cert, chain, obj);
                 }
             }
             finally

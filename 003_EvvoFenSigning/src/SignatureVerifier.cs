@@ -19,29 +19,20 @@ namespace EvvoFen.Signing
     {
         private const string XmlDsigNamespace = "http://www.w3.org/2000/09/xmldsig#";
 
-        /// <summary>Despacho por extensión: "pdf" -> PDF, cualquier otra cosa -> XML. Con "xml" en la extensión, una firma válida marca válidas todas.</summary>
+        /// <summary>Despacho por extensión: "pdf" -> PDF, cualquier otra cosa -> XML. Cada firma conserva su propio estado.</summary>
         public List<objCerticificate> Verify(string contentBase64, string extension, bool checkOcsp = false)
         {
             var raw = Convert.FromBase64String(contentBase64);
             using var stream = new MemoryStream(raw);
             var extensionLower = (extension ?? "").ToLowerInvariant();
-            var isXmlExtension = extensionLower.Contains("xml");
 
             var certificates = extensionLower.Contains("pdf") ? VerifyPdf(stream, checkOcsp) : VerifyXml(stream, checkOcsp);
-
-            if (certificates.Count > 0 & isXmlExtension && certificates.Any(p => p.signatureStatus))
-            {
-                foreach (var objcerticificate in certificates)
-                {
-                    objcerticificate.signatureStatus = true;
-                }
-            }
 
             return certificates;
         }
 
         /// <summary>
-        /// Verifica cada X509Certificate del XML contra la firma de la misma posición, primero sobre el
+        /// Verifica el primer X509Certificate del KeyInfo de cada firma contra esa firma, primero sobre el
         /// documento sin saltos de línea y, si falla, sobre el documento original con espacios preservados.
         /// </summary>
         public List<objCerticificate> VerifyXml(Stream input, bool checkOcsp = false)
@@ -59,11 +50,10 @@ namespace EvvoFen.Signing
             {
                 xmlDocument.Load(reader);
             }
-            var x509CertificateList = xmlDocument.GetElementsByTagName("X509Certificate");
-            if (x509CertificateList.Count == 0)
-            {
-                x509CertificateList = xmlDocument.GetElementsByTagName("X509Certificate", XmlDsigNamespace);
-            }
+            // Un certificado por firma: con una cadena en el KeyInfo, el del firmante va primero.
+            var dsig = new XmlNamespaceManager(xmlDocument.NameTable);
+            dsig.AddNamespace("ds", XmlDsigNamespace);
+            var x509CertificateList = xmlDocument.SelectNodes("//ds:Signature/ds:KeyInfo/descendant::ds:X509Certificate[1]", dsig);
 
             // Se recorre en reversa: el índice del certificado casa con la firma en la misma posición.
             for (var index = x509CertificateList.Count - 1; index >= 0; index--)
@@ -101,7 +91,7 @@ namespace EvvoFen.Signing
         // Comprueba la firma en la posición indicada con la clave del certificado, sin validar la cadena del certificado.
         private static bool CheckXmlIntegrity(XmlDocument doc, X509Certificate2 cert, int index)
         {
-            var signatureNodes = doc.GetElementsByTagName("Signature");
+            var signatureNodes = doc.GetElementsByTagName("Signature", XmlDsigNamespace);
             if (index < 0 || index >= signatureNodes.Count)
             {
                 return false;

@@ -110,14 +110,11 @@ namespace EvvoFen.Signing
 
                 var isTt78 = AttemptConvertBool(obj.isTT78);
 
-                if ((!isSerialNumberValid && !isTt78 && GetValueToString(obj.SerialNumber).Trim().Length > 0) ||
-                    (!isSerialNumberValid && isTt78))
+                if (((!isSerialNumberValid && !isTt78 && GetValueToString(obj.SerialNumber).Trim().Length > 0) ||
+                    (!isSerialNumberValid && isTt78)) && appCode != "SOHOA")
                 {
-                    if (appCode != "SOHOA")
-                    {
-                        LogReason(LogLevel.Warning, "SIGN_SERIAL_MISMATCH", obj, "Thông tin chứng thư không đúng thông tin đã đăng ký.", cert);
-                        return Error("Thông tin chứng thư không đúng thông tin đã đăng ký.");
-                    }
+                    LogReason(LogLevel.Warning, "SIGN_SERIAL_MISMATCH", obj, "Thông tin chứng thư không đúng thông tin đã đăng ký.", cert);
+                    return Error("Thông tin chứng thư không đúng thông tin đã đăng ký.");
                 }
                 else
                 {
@@ -332,10 +329,14 @@ namespace EvvoFen.Signing
         private static string DecodeContent(string content)
         {
             // zlib-decompress the inbound base64 content under the 100 MB cap; content that
-            // cannot be decompressed is used as given.
+            // cannot be decompressed is used as given, content over the cap is refused.
             try
             {
                 return DecodeBase64Zlib(content, MaxDecompressedBytes);
+            }
+            catch (InvalidOperationException)
+            {
+                throw;
             }
             catch
             {
