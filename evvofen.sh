@@ -35,8 +35,8 @@ test)
     ;;
 start)
     setup
-    dotnet build 001_EvvoFenHost/EvvoFen.Host.csproj
-    out=001_EvvoFenHost/bin/Debug/net48
+    dotnet build EvvoFen.Host/EvvoFen.Host.csproj
+    out=EvvoFen.Host/bin/Debug/net48
     lay_chromium "$out"
     # The test certificate (subject MST:0101234567) in Mono's CurrentUser\My store, with its key.
     if ! certmgr -list -c My | grep -q "CONG TY TEST EVVOFEN"; then
