@@ -22,7 +22,6 @@ namespace EvvoFen.Signing
         private const string SigTextFormat_Hide_Hour_Sign = "Ký bởi: {0} \r\nNgày ký: {1:dd/MM/yyyy}";
         private const string SigTextFormat_Hide_All = "Ký bởi: {0}";
         private const string SignatureImageFileName = "chukydientu.png";
-        private static readonly NumberStyles NumberStylesFloat = NumberStyles.Float;
         private static readonly CultureInfo CultureUS = CultureInfo.CreateSpecificCulture("en-US");
         private static readonly CultureInfo CultureFR = CultureInfo.CreateSpecificCulture("fr-FR");
         private static readonly string NumberDecimalSeparator = CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
@@ -74,9 +73,9 @@ namespace EvvoFen.Signing
                 {
                     var chain = BuildChain(cert);
                     var sig = stamper.SignatureAppearance;
-                    var objCopia = new objFile { Alignment = "ALIGN_LEFT", PageSign = "PAGESIGN_ALL" };
-                    SetSigPosition(sig, reader.AcroFields.GetSignatureNames().Count, reader, objCopia);
-                    SetSigText(sig, chain, dteSign, objCopia);
+                    var objCopy = new objFile { Alignment = "ALIGN_LEFT", PageSign = "PAGESIGN_ALL" };
+                    SetSigPosition(sig, reader.AcroFields.GetSignatureNames().Count, reader, objCopy);
+                    SetSigText(sig, chain, dteSign, objCopy);
                     objGoc.Alignment = "ALIGN_LEFT";
                     objGoc.PageSign = "PAGESIGN_ALL";
                     SetSigCryptoFromX509(sig, cert, chain, objGoc);
@@ -172,7 +171,7 @@ namespace EvvoFen.Signing
                     {
                         var rectangle = new Rectangle(options.Llx, options.Lly, options.Urx, options.Ury);
                         appearance.SetVisibleSignature(rectangle, options.Page, null);
-                        appearance.Layer2Text = BuildSpikeLayer2Text(cert, options);
+                        appearance.Layer2Text = BuildLayer2Text(cert, options);
                     }
 
                     var digest = options.HashAlgorithm == PdfHashAlgorithm.Sha1 ? "SHA-1" : "SHA-256";
@@ -189,7 +188,7 @@ namespace EvvoFen.Signing
             }
         }
 
-        private static string BuildSpikeLayer2Text(X509Certificate2 cert, PdfSignOptions options)
+        private static string BuildLayer2Text(X509Certificate2 cert, PdfSignOptions options)
         {
             var signedBy = options.SignedBy;
             if (string.IsNullOrEmpty(signedBy))
@@ -233,14 +232,14 @@ namespace EvvoFen.Signing
             var signedBy = obj.SignedBy;
             if (string.IsNullOrEmpty(signedBy))
             {
-                var firstCnPart = ((object)chain[0].SubjectDN).ToString()
+                var firstCnPart = chain[0].SubjectDN.ToString()
                     .Split(',')
                     .Where(p => p != "" && p.ToUpper().Contains("CN="))
                     .FirstOrDefault();
                 signedBy = firstCnPart != null ? firstCnPart.Replace("CN=", "").ToUpper() : "";
             }
 
-            // El default conserva la forma No_Hide.
+            // Any other value takes the No_Hide form.
             return obj.DisplaySignDate switch
             {
                 "No_Hide" => string.Format(SigTextFormat_No_Hide, signedBy, dteServer.ToString("dd/MM/yyyy HH:mm:ss")),
@@ -271,12 +270,12 @@ namespace EvvoFen.Signing
                     ury = AttemptConvertFloat(myPositions[3]);
                 }
 
-                if ((double)pdfWidth < 595 && myPositions.Length > 4)
+                if (pdfWidth < 595 && myPositions.Length > 4)
                 {
                     llx = AttemptConvertFloat(myPositions[4]);
                     urx = AttemptConvertFloat(myPositions[5]);
                 }
-                else if ((double)pdfHeight < 595)
+                else if (pdfHeight < 595)
                 {
                     lly += 20f;
                 }
@@ -330,19 +329,19 @@ namespace EvvoFen.Signing
             }
         }
 
-        private static void SetSigCryptoFromX509(PdfSignatureAppearance sig, X509Certificate2 card, Org.BouncyCastle.X509.X509Certificate[] chain, objFile obj)
+        private static void SetSigCryptoFromX509(PdfSignatureAppearance sig, X509Certificate2 cert, Org.BouncyCastle.X509.X509Certificate[] chain, objFile obj)
         {
-            var digestOID = "";
+            var digest = "";
             if (GetValueToString(obj.hashAlgorithm) == "")
             {
-                if (card.SignatureAlgorithm is not null && !string.Equals(card.SignatureAlgorithm.FriendlyName, "sha1rsa", StringComparison.OrdinalIgnoreCase))
+                if (cert.SignatureAlgorithm is not null && !string.Equals(cert.SignatureAlgorithm.FriendlyName, "sha1rsa", StringComparison.OrdinalIgnoreCase))
                 {
-                    digestOID = "SHA-256";
+                    digest = "SHA-256";
                     obj.hashAlgorithm = "SHA-256";
                 }
                 else
                 {
-                    digestOID = "SHA-1";
+                    digest = "SHA-1";
                     obj.hashAlgorithm = "SHA-1";
                 }
             }
@@ -350,15 +349,15 @@ namespace EvvoFen.Signing
             {
                 if (GetValueToString(obj.hashAlgorithm) == "SHA-256")
                 {
-                    digestOID = "SHA-256";
+                    digest = "SHA-256";
                 }
                 else if (GetValueToString(obj.hashAlgorithm) == "SHA-1")
                 {
-                    digestOID = "SHA-1";
+                    digest = "SHA-1";
                 }
             }
 
-            using var signature = new RsaExternalSignature(card, MapDigest(digestOID));
+            using var signature = new RsaExternalSignature(cert, MapDigest(digest));
             MakeSignature.SignDetached(sig, signature, chain, null, null, null, 0, CryptoStandard.Cms);
         }
 
@@ -449,9 +448,9 @@ namespace EvvoFen.Signing
 
             input = input.Replace(".", NumberDecimalSeparator);
             input = input.Replace(",", NumberDecimalSeparator);
-            if (!float.TryParse(input, NumberStylesFloat, CultureUS, out var value))
+            if (!float.TryParse(input, NumberStyles.Float, CultureUS, out var value))
             {
-                float.TryParse(input, NumberStylesFloat, CultureFR, out value);
+                float.TryParse(input, NumberStyles.Float, CultureFR, out value);
             }
             return value;
         }

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
-using DXmlElement = System.Security.Cryptography.Xml.DataObject;
 using EvvoFen.Contracts;
 
 namespace EvvoFen.Signing
@@ -277,7 +276,7 @@ namespace EvvoFen.Signing
             return document.SelectSingleNode("//*[@Id='" + id + "']") != null;
         }
 
-        private static DXmlElement BuildTimeStampObject(XmlDocument document, XmlSignOptions options, string signatureId, string timeStampId)
+        private static DataObject BuildTimeStampObject(XmlDocument document, XmlSignOptions options, string signatureId, string timeStampId)
         {
             var signatureProperties = document.CreateElement("SignatureProperties");
             var signatureProperty = document.CreateElement("SignatureProperty");
@@ -293,7 +292,7 @@ namespace EvvoFen.Signing
             var objectElement = document.CreateElement("wrapper");
             objectElement.AppendChild(signatureProperties);
 
-            return new DXmlElement
+            return new DataObject
             {
                 Id = timeStampId,
                 Data = objectElement.ChildNodes,
