@@ -11,50 +11,48 @@ using iTextSharp.text.pdf;
 namespace EvvoFen.Signing
 {
     /// <summary>
-    /// Verificación de firmas en documentos PDF y XML: devuelve los datos de cada
-    /// certificado firmante y el estado de integridad de la firma.
+    /// Verifies the signatures in PDF and XML documents: returns the details of each signing
+    /// certificate and the integrity status of its signature.
     /// </summary>
     public sealed class SignatureVerifier
     {
         private const string XmlDsigNamespace = "http://www.w3.org/2000/09/xmldsig#";
 
-        /// <summary>Despacho por extensión: "pdf" -> PDF, cualquier otra cosa -> XML. Cada firma conserva su propio estado.</summary>
+        /// <summary>Dispatches by extension: "pdf" -> PDF, anything else -> XML. Each signature keeps its own status.</summary>
         public List<objCerticificate> Verify(string contentBase64, string extension, bool checkOcsp = false)
         {
             var raw = Convert.FromBase64String(contentBase64);
             using var stream = new MemoryStream(raw);
             var extensionLower = (extension ?? "").ToLowerInvariant();
 
-            var certificates = extensionLower.Contains("pdf") ? VerifyPdf(stream, checkOcsp) : VerifyXml(stream, checkOcsp);
-
-            return certificates;
+            return extensionLower.Contains("pdf") ? VerifyPdf(stream, checkOcsp) : VerifyXml(stream, checkOcsp);
         }
 
         /// <summary>
-        /// Verifica el primer X509Certificate del KeyInfo de cada firma contra esa firma, primero sobre el
-        /// documento sin saltos de línea y, si falla, sobre el documento original con espacios preservados.
+        /// Verifies the first X509Certificate of each signature's KeyInfo against that signature, first on the
+        /// document without line breaks and, if that fails, on the original document with whitespace preserved.
         /// </summary>
         public List<objCerticificate> VerifyXml(Stream input, bool checkOcsp = false)
         {
             var certificates = new List<objCerticificate>();
-            var documentFirma = new XmlDocument { PreserveWhitespace = true };
+            var originalDocument = new XmlDocument { PreserveWhitespace = true };
             using (var reader = XmlReader.Create(input, SafeXmlReaderSettings()))
             {
-                documentFirma.Load(reader);
+                originalDocument.Load(reader);
             }
-            var innerXml = documentFirma.InnerXml.Trim().Replace("\r", "").Replace("\n", "");
+            var innerXml = originalDocument.InnerXml.Trim().Replace("\r", "").Replace("\n", "");
 
             var xmlDocument = new XmlDocument();
             using (var reader = XmlReader.Create(new StringReader(innerXml), SafeXmlReaderSettings()))
             {
                 xmlDocument.Load(reader);
             }
-            // Un certificado por firma: con una cadena en el KeyInfo, el del firmante va primero.
+            // One certificate per signature: with a chain in the KeyInfo, the signer's comes first.
             var dsig = new XmlNamespaceManager(xmlDocument.NameTable);
             dsig.AddNamespace("ds", XmlDsigNamespace);
             var x509CertificateList = xmlDocument.SelectNodes("//ds:Signature/ds:KeyInfo/descendant::ds:X509Certificate[1]", dsig);
 
-            // Se recorre en reversa: el índice del certificado casa con la firma en la misma posición.
+            // Walked in reverse: the certificate's index matches the signature at the same position.
             for (var index = x509CertificateList.Count - 1; index >= 0; index--)
             {
                 var x509Certificate = new X509Certificate2(Convert.FromBase64String(x509CertificateList[index].InnerText));
@@ -71,8 +69,8 @@ namespace EvvoFen.Signing
                 };
                 if (!certificate.signatureStatus)
                 {
-                    // Si falla sobre el documento normalizado, se reintenta sobre el original.
-                    certificate.signatureStatus = CheckXmlIntegrity(documentFirma, x509Certificate, index);
+                    // If it fails on the normalized document, it is retried on the original.
+                    certificate.signatureStatus = CheckXmlIntegrity(originalDocument, x509Certificate, index);
                 }
                 certificates.Add(certificate);
             }
@@ -80,14 +78,14 @@ namespace EvvoFen.Signing
             return certificates;
         }
 
-        // DtdProcessing.Prohibit + XmlResolver null: sin DTD ni entidades externas.
+        // DtdProcessing.Prohibit + XmlResolver null: no DTD and no external entities.
         private static XmlReaderSettings SafeXmlReaderSettings() => new()
         {
             DtdProcessing = DtdProcessing.Prohibit,
             XmlResolver = null
         };
 
-        // Comprueba la firma en la posición indicada con la clave del certificado, sin validar la cadena del certificado.
+        // Checks the signature at the given position with the certificate's key, without validating the certificate chain.
         private static bool CheckXmlIntegrity(XmlDocument doc, X509Certificate2 cert, int index)
         {
             var signatureNodes = doc.GetElementsByTagName("Signature", XmlDsigNamespace);
@@ -101,8 +99,8 @@ namespace EvvoFen.Signing
         }
 
         /// <summary>
-        /// PDF: signatureStatus refleja la INTEGRIDAD del documento (SignatureCoversWholeDocument + Verify)
-        /// y es el mismo valor para todos los firmantes.
+        /// PDF: signatureStatus reflects the INTEGRITY of the document (SignatureCoversWholeDocument + Verify)
+        /// and is the same value for every signer.
         /// </summary>
         public List<objCerticificate> VerifyPdf(Stream input, bool checkOcsp = false)
         {
@@ -114,7 +112,7 @@ namespace EvvoFen.Signing
                 var signatureNames = acroFields.GetSignatureNames();
                 var signStatus = CheckPdfIntegrity(reader);
 
-                // Reversa: la última firma se reporta primero.
+                // Reverse: the last signature is reported first.
                 for (var index = signatureNames.Count - 1; index >= 0; index--)
                 {
                     var signatureName = signatureNames[index];
@@ -145,7 +143,7 @@ namespace EvvoFen.Signing
             return certificates;
         }
 
-        // Resultado de Verify de la última firma que cubre todo el documento; false si ninguna lo cubre.
+        // Verify result of the last signature that covers the whole document; false if none covers it.
         private static bool CheckPdfIntegrity(PdfReader reader)
         {
             var acroFields = reader.AcroFields;
