@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using EvvoFen.Contracts;
 using EvvoFen.Protocol;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace EvvoFen.Host;
 
@@ -20,32 +21,32 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
     private static readonly TimeSpan CacheDuration = TimeSpan.FromHours(12);
 
     private readonly Func<DateTime> _clock;
-    private readonly Func<IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2>> _storeReader;
-    private readonly Func<IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2>, System.Security.Cryptography.X509Certificates.X509Certificate2?> _uiSelector;
+    private readonly Func<IReadOnlyList<X509Certificate2>> _storeReader;
+    private readonly Func<IReadOnlyList<X509Certificate2>, X509Certificate2?> _uiSelector;
     private readonly ILogger<CertificateService> _logger;
 
-    private System.Security.Cryptography.X509Certificates.X509Certificate2? _cachedCert;
+    private X509Certificate2? _cachedCert;
     private DateTime _cachedAt = DateTime.MinValue;
 
     public CertificateService(
         Func<DateTime>? clock = null,
-        Func<IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2>>? storeReader = null,
-        Func<IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2>, System.Security.Cryptography.X509Certificates.X509Certificate2?>? uiSelector = null,
+        Func<IReadOnlyList<X509Certificate2>>? storeReader = null,
+        Func<IReadOnlyList<X509Certificate2>, X509Certificate2?>? uiSelector = null,
         ILogger<CertificateService>? logger = null)
     {
         _clock = clock ?? (() => DateTime.Now);
         _storeReader = storeReader ?? ReadStoreCertificates;
         _uiSelector = uiSelector ?? ShowSelectCertificateDialog;
-        _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<CertificateService>.Instance;
+        _logger = logger ?? NullLogger<CertificateService>.Instance;
     }
 
     // === ICertificateProvider ===
 
-    public IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> GetAvailableCertificates()
+    public IReadOnlyList<X509Certificate2> GetAvailableCertificates()
         => FilterHardwareCertificates(_storeReader());
 
-    public System.Security.Cryptography.X509Certificates.X509Certificate2? SelectForSigning(
-        IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> selections)
+    public X509Certificate2? SelectForSigning(
+        IReadOnlyList<X509Certificate2> selections)
     {
         var now = _clock();
         if (_cachedCert != null && _cachedAt + CacheDuration >= now
@@ -57,7 +58,7 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
         return _uiSelector(selections);
     }
 
-    public void RememberSigningCertificate(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    public void RememberSigningCertificate(X509Certificate2 cert)
     {
         _cachedCert = cert;
         _cachedAt = _clock();
@@ -76,7 +77,7 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
     /// </summary>
     public HandlerResult GetCertificate(string svcName)
     {
-        IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> selections;
+        IReadOnlyList<X509Certificate2> selections;
         try
         {
             selections = GetAvailableCertificates();
@@ -102,10 +103,10 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
     // === Pure logic — test được không cần Windows Store ===
 
     /// <summary>Giữ lại cert hardware (private key trên HSM/smartcard, CSP/Key Storage provider). Không có cert nào thì giữ nguyên list.</summary>
-    internal static IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> FilterHardwareCertificates(
-        IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> storeCertificates)
+    internal static IReadOnlyList<X509Certificate2> FilterHardwareCertificates(
+        IReadOnlyList<X509Certificate2> storeCertificates)
     {
-        var hardware = new List<System.Security.Cryptography.X509Certificates.X509Certificate2>();
+        var hardware = new List<X509Certificate2>();
         try
         {
             foreach (var cert in storeCertificates)
@@ -130,7 +131,7 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
         return hardware.Count > 0 ? hardware : storeCertificates;
     }
 
-    private static bool IsHardwareCertificate(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    private static bool IsHardwareCertificate(X509Certificate2 cert)
     {
         using var rsa = cert.GetRSAPrivateKey();
         return rsa is System.Security.Cryptography.RSACryptoServiceProvider csp
@@ -138,8 +139,8 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
             : rsa is System.Security.Cryptography.RSACng cng && cng.Key.Provider?.Provider == "Microsoft Smart Card Key Storage Provider";
     }
 
-    internal static System.Security.Cryptography.X509Certificates.X509Certificate2? GetBySerial(
-        IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> certs, string? serialNumber)
+    internal static X509Certificate2? GetBySerial(
+        IReadOnlyList<X509Certificate2> certs, string? serialNumber)
     {
         var target = (serialNumber ?? "").Trim();
         foreach (var cert in certs)
@@ -154,10 +155,10 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
     /// Map X509Certificate2 → objChungThu: parse CN= → friendlyName, prefix-tags (MST: | MNS: | CMT: | CMND: | SQĐ:) → token MST/CMND,
     /// CertContent = base64 của rawData (cert public).
     /// </summary>
-    internal static objChungThu BuildChungThu(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    internal static objChungThu BuildChungThu(X509Certificate2 cert)
     {
         var subject = cert.Subject.Trim();
-        var chungThu = new objChungThu
+        return new objChungThu
         {
             SerialNumber = cert.SerialNumber,
             Issuer = cert.Issuer,
@@ -168,10 +169,9 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
             CMND = ExtractTaggedToken(subject, "CMND:"),
             CertContent = Convert.ToBase64String(cert.RawData)
         };
-        return chungThu;
     }
 
-    private static string ExtractFriendlyName(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, string subject)
+    private static string ExtractFriendlyName(X509Certificate2 cert, string subject)
     {
         if (!string.IsNullOrEmpty(cert.FriendlyName)) return cert.FriendlyName;
         var parts = Regex.Split(subject, "CN=");
@@ -208,22 +208,22 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
              + (value.Millisecond >= 100 ? "" : value.Millisecond >= 10 ? "0" : "00") + value.Millisecond;
     }
 
-    private static IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> ReadStoreCertificates()
+    private static IReadOnlyList<X509Certificate2> ReadStoreCertificates()
     {
-        using var store = new System.Security.Cryptography.X509Certificates.X509Store(
-            System.Security.Cryptography.X509Certificates.StoreName.My,
-            System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
-        store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
-        var list = new List<System.Security.Cryptography.X509Certificates.X509Certificate2>(store.Certificates.Count);
+        using var store = new X509Store(
+            StoreName.My,
+            StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        var list = new List<X509Certificate2>(store.Certificates.Count);
         foreach (var cert in store.Certificates) list.Add(cert);
         return list;
     }
 
     // Dialog chọn cert, ghim cửa sổ dialog TopMost.
-    private static System.Security.Cryptography.X509Certificates.X509Certificate2? ShowSelectCertificateDialog(
-        IReadOnlyList<System.Security.Cryptography.X509Certificates.X509Certificate2> selections)
+    private static X509Certificate2? ShowSelectCertificateDialog(
+        IReadOnlyList<X509Certificate2> selections)
     {
-        var collection = new System.Security.Cryptography.X509Certificates.X509Certificate2Collection();
+        var collection = new X509Certificate2Collection();
         foreach (var c in selections) collection.Add(c);
 
         // Hidden 1x1 off-screen owner form — ghim dialog TopMost.
@@ -240,11 +240,11 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
         NativeMethods.SetWindowPos(owner.Handle, NativeMethods.HWND_TOPMOST,
             0, 0, 0, 0, NativeMethods.TopmostFlags);
 
-        var pick = System.Security.Cryptography.X509Certificates.X509Certificate2UI.SelectFromCollection(
+        var pick = X509Certificate2UI.SelectFromCollection(
             collection,
             "Chọn chứng thư số",
             "Vui lòng chọn chứng thư số",
-            System.Security.Cryptography.X509Certificates.X509SelectionFlag.SingleSelection,
+            X509SelectionFlag.SingleSelection,
             owner.Handle);
         owner.Close();
         return pick.Count > 0 ? pick[0] : null;

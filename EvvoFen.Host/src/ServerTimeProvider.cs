@@ -3,6 +3,7 @@ using System.Text.Json;
 using EvvoFen.Contracts;
 using EvvoFen.Signing;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace EvvoFen.Host;
 
@@ -24,7 +25,7 @@ public sealed class ServerTimeProvider : ISigningTimeProvider, IDisposable
         {
             Timeout = TimeSpan.FromSeconds(2),
         };
-        _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<ServerTimeProvider>.Instance;
+        _logger = logger ?? NullLogger<ServerTimeProvider>.Instance;
     }
 
     public DateTime Resolve(DateTime fallback, objFile? obj)

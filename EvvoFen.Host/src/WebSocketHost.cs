@@ -1,6 +1,7 @@
 using Fleck;
 using EvvoFen.Protocol;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace EvvoFen.Host;
 
@@ -20,7 +21,7 @@ public sealed class WebSocketHost : IDisposable
     {
         _dispatcher = dispatcher;
         _port = port;
-        _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<WebSocketHost>.Instance;
+        _logger = logger ?? NullLogger<WebSocketHost>.Instance;
     }
 
     internal void HandleSocketError(Exception ex)

@@ -86,15 +86,9 @@ public sealed class ProtocolDispatcher
         switch (svcName)
         {
             case "Sign":
-            {
-                var r = _signingHandler.Sign(input.Data!, input.AppCode!, svcName);
-                return BuildSuccess(svcName, r);
-            }
+                return BuildSuccess(svcName, _signingHandler.Sign(input.Data!, input.AppCode!, svcName));
             case "GetCertificate":
-            {
-                var r = _certificateHandler.GetCertificate(svcName);
-                return BuildGetCertificate(currentPath, svcName, r);
-            }
+                return BuildGetCertificate(currentPath, svcName, _certificateHandler.GetCertificate(svcName));
             case "viewInvoice":
                 return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.ViewInvoice(input.Data!, input.AppCode!, svc));
             case "printFileHtml":
@@ -103,7 +97,6 @@ public sealed class ProtocolDispatcher
                 return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.ConvertToPdf(input.Data!, input.AppCode!, svc));
             case "StartApp":
             {
-                string? startError = null;
                 try
                 {
                     var decodedPath = DecodeBase64Ascii(input.PathStartApp ?? "");
@@ -113,9 +106,9 @@ public sealed class ProtocolDispatcher
                 {
                     _logger.Log(LogLevel.Warning, new EventId(0, "STARTAPP_FAILED"), ex,
                         "[StartApp][{ReasonCode}] không mở được ứng dụng", "STARTAPP_FAILED");
-                    startError = BuildError(currentPath, "success", "Ứng dụng không tồn tại", svcName);
+                    return BuildError(currentPath, "success", "Ứng dụng không tồn tại", svcName);
                 }
-                return startError;
+                return null;
             }
             default:
                 return BuildError(currentPath, "error", "Dữ liệu đầu vào không hợp lệ!", svcName);

@@ -10,7 +10,6 @@ using EvvoFen.Contracts;
 using EvvoFen.Protocol;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Convert = System.Convert;
 
 namespace EvvoFen.Signing
 {
@@ -59,15 +58,14 @@ namespace EvvoFen.Signing
                 reason, obj?.IdSession ?? "", mst, serial, thumb, human);
         }
 
-        public HandlerResult Sign(objFile data, string appCode, string svcName)
+        public HandlerResult Sign(objFile obj, string appCode, string svcName)
         {
-            if (data == null)
+            if (obj == null)
             {
                 LogReason(LogLevel.Warning, "SIGN_INVALID_INPUT", obj: null, human: "Dữ liệu đầu vào không hợp lệ!");
                 return Error("Dữ liệu đầu vào không hợp lệ!");
             }
 
-            var obj = data;
             LogReason(LogLevel.Information, "SIGN_START", obj, "bắt đầu ký");
             var sw = Stopwatch.StartNew();
             long mark = 0;
@@ -438,9 +436,6 @@ namespace EvvoFen.Signing
         private static objChungThu BuildChungThu(X509Certificate2 cert, string friendlyName)
         {
             var subject = cert.Subject.Trim();
-            var serial = cert.SerialNumber;
-            var taxcode = GetTaxcodeByCertificate(cert);
-            var cmnd = ExtractCmnd(subject);
             var friendly = cert.FriendlyName;
             if (friendly == "")
             {
@@ -457,13 +452,13 @@ namespace EvvoFen.Signing
 
             return new objChungThu
             {
-                SerialNumber = serial,
+                SerialNumber = cert.SerialNumber,
                 Issuer = cert.Issuer,
                 FriendlyName = friendly,
                 DateFrom = FormatChungThuDate(cert.NotBefore),
                 DateTo = FormatChungThuDate(cert.NotAfter),
-                MST = taxcode,
-                CMND = cmnd,
+                MST = GetTaxcodeByCertificate(cert),
+                CMND = ExtractCmnd(subject),
                 CertContent = Convert.ToBase64String(cert.RawData),
             };
         }
