@@ -57,7 +57,7 @@ public sealed class ProtocolDispatcher
         try
         {
             if (string.IsNullOrEmpty(requestJson))
-                return BuildError(currentPath, "error", "Dữ liệu đầu vào chưa có!", svcName);
+                return BuildError(currentPath, StatusApi.Error, ErrorMessages.InputDataMissing, svcName);
 
             if (currentPath == "/")
                 return DispatchRoot(requestJson, currentPath, ref svcName);
@@ -66,9 +66,9 @@ public sealed class ProtocolDispatcher
         }
         catch (Exception ex)
         {
-            _logger.Log(LogLevel.Error, new EventId(0, "DISPATCH_ERROR"), ex,
-                "[{Svc}][{ReasonCode}] dispatch lỗi", svcName, "DISPATCH_ERROR");
-            return BuildError(currentPath, "error", MapExceptionMessage(ex), svcName);
+            _logger.Log(LogLevel.Error, new EventId(0, SignLogReasons.DispatchError), ex,
+                "[{Svc}][{ReasonCode}] dispatch lỗi", svcName, SignLogReasons.DispatchError);
+            return BuildError(currentPath, StatusApi.Error, MapExceptionMessage(ex), svcName);
         }
     }
 
@@ -76,26 +76,26 @@ public sealed class ProtocolDispatcher
     {
         var input = JsonConvert.DeserializeObject<objInput>(requestJson);
         if (input == null)
-            return BuildError(currentPath, "error", "Dữ liệu đầu vào không hợp lệ!", svcName);
+            return BuildError(currentPath, StatusApi.Error, ErrorMessages.InputDataInvalid, svcName);
         if (string.IsNullOrWhiteSpace(input.AppCode))
-            return BuildError(currentPath, "error", "Mã ứng dụng chưa có!", svcName);
+            return BuildError(currentPath, StatusApi.Error, ErrorMessages.AppCodeMissing, svcName);
 
         svcName = input.SvcName ?? "";
 
         var svc = svcName;
         switch (svcName)
         {
-            case "Sign":
+            case SvcNames.Sign:
                 return BuildSuccess(svcName, _signingHandler.Sign(input.Data!, input.AppCode!, svcName));
-            case "GetCertificate":
+            case SvcNames.GetCertificate:
                 return BuildGetCertificate(currentPath, svcName, _certificateHandler.GetCertificate(svcName));
-            case "viewInvoice":
+            case SvcNames.ViewInvoice:
                 return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.ViewInvoice(input.Data!, input.AppCode!, svc));
-            case "printFileHtml":
+            case SvcNames.PrintFileHtml:
                 return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.PrintFileHtml(svc, input.Data!));
-            case "convertToPdf":
+            case SvcNames.ConvertToPdf:
                 return LogPreviewErrorIfAny(currentPath, svc, () => _previewHandler.ConvertToPdf(input.Data!, input.AppCode!, svc));
-            case "StartApp":
+            case SvcNames.StartApp:
             {
                 try
                 {
@@ -104,14 +104,14 @@ public sealed class ProtocolDispatcher
                 }
                 catch (Exception ex)
                 {
-                    _logger.Log(LogLevel.Warning, new EventId(0, "STARTAPP_FAILED"), ex,
-                        "[StartApp][{ReasonCode}] không mở được ứng dụng", "STARTAPP_FAILED");
-                    return BuildError(currentPath, "success", "Ứng dụng không tồn tại", svcName);
+                    _logger.Log(LogLevel.Warning, new EventId(0, SignLogReasons.StartAppFailed), ex,
+                        "[StartApp][{ReasonCode}] không mở được ứng dụng", SignLogReasons.StartAppFailed);
+                    return BuildError(currentPath, StatusApi.Success, ErrorMessages.AppNotFound, svcName);
                 }
                 return null;
             }
             default:
-                return BuildError(currentPath, "error", "Dữ liệu đầu vào không hợp lệ!", svcName);
+                return BuildError(currentPath, StatusApi.Error, ErrorMessages.InputDataInvalid, svcName);
         }
     }
 
@@ -120,14 +120,14 @@ public sealed class ProtocolDispatcher
         var obj = JObject.Parse(requestJson);
         var auth = (string?)obj["authorization"] ?? "";
         if (string.IsNullOrEmpty(auth))
-            return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
+            return BuildError(currentPath, StatusApi.Error, ErrorMessages.LoginInfoInvalid, svcName);
 
         try
         {
             var decoded = DecodeBase64Ascii(auth);
             var parts = decoded.Split(':');
             if (parts.Length != 2)
-                return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
+                return BuildError(currentPath, StatusApi.Error, ErrorMessages.LoginInfoInvalid, svcName);
 
             var username = parts[0];
             var password = parts[1];
@@ -138,11 +138,11 @@ public sealed class ProtocolDispatcher
                 return null;
             }
 
-            return BuildError(currentPath, "error", "Link ws không tồn tại", svcName);
+            return BuildError(currentPath, StatusApi.Error, ErrorMessages.WsLinkNotFound, svcName);
         }
         catch (FormatException)
         {
-            return BuildError(currentPath, "error", "Thông tin đăng nhập không chính xác", svcName);
+            return BuildError(currentPath, StatusApi.Error, ErrorMessages.LoginInfoInvalid, svcName);
         }
     }
 
@@ -155,15 +155,15 @@ public sealed class ProtocolDispatcher
         }
         catch (Exception ex)
         {
-            _logger.Log(LogLevel.Warning, new EventId(0, "CONVERT_ERROR"), ex,
-                "[{Svc}][{ReasonCode}]", svcName, "CONVERT_ERROR");
-            return BuildError(currentPath, "error", MapExceptionMessage(ex), svcName);
+            _logger.Log(LogLevel.Warning, new EventId(0, SignLogReasons.ConvertError), ex,
+                "[{Svc}][{ReasonCode}]", svcName, SignLogReasons.ConvertError);
+            return BuildError(currentPath, StatusApi.Error, MapExceptionMessage(ex), svcName);
         }
 
-        if (result.Status != "success")
+        if (result.Status != StatusApi.Success)
         {
-            _logger.Log(LogLevel.Warning, new EventId(0, "CONVERT_ERROR"),
-                "[{Svc}][{ReasonCode}] {Desc}", svcName, "CONVERT_ERROR", result.Description);
+            _logger.Log(LogLevel.Warning, new EventId(0, SignLogReasons.ConvertError),
+                "[{Svc}][{ReasonCode}] {Desc}", svcName, SignLogReasons.ConvertError, result.Description);
         }
         return BuildSuccess(svcName, result);
     }
@@ -182,7 +182,7 @@ public sealed class ProtocolDispatcher
 
     private static string BuildGetCertificate(string currentPath, string svcName, HandlerResult result)
     {
-        if (result.Status != "success")
+        if (result.Status != StatusApi.Success)
             return BuildError(currentPath, result.Status, result.Description, svcName);
 
         return JsonSerializer.Serialize(new
@@ -217,10 +217,10 @@ public sealed class ProtocolDispatcher
     private static string MapExceptionMessage(Exception ex)
     {
         if (ex.Message.Contains("Cannot find a smart card reader."))
-            return "Đơn vị chưa kết nối thiết bị (usb token) chữ ký số với máy tính.";
+            return ErrorMessages.UsbTokenNotConnected;
         if (ex.Message.Contains("The action was cancelled by the user."))
             return "";
-        return "Dữ liệu đầu vào không hợp lệ!";
+        return ErrorMessages.InputDataInvalid;
     }
 
     private static string DecodeBase64Ascii(string value)
