@@ -43,15 +43,15 @@ namespace EvvoFen.Signing
             {
                 throw new ArgumentNullException(nameof(obj));
             }
-            if (appCode == "IHD")
+            if (appCode == AppCodes.IHD)
             {
                 var signatureImagePath = ResolveSignatureImagePath();
                 if (signatureImagePath is null || !File.Exists(signatureImagePath))
                 {
-                    throw new InvalidOperationException("Thiếu file ảnh chữ ký số");
+                    throw new InvalidOperationException(ErrorMessages.SignatureImageMissing);
                 }
-                obj.Alignment = string.IsNullOrEmpty(obj.Alignment) ? "ALIGN_RIGHT" : obj.Alignment;
-                obj.PageSign = string.IsNullOrEmpty(obj.PageSign) ? "PAGE_LAST" : obj.PageSign;
+                obj.Alignment = string.IsNullOrEmpty(obj.Alignment) ? SEnum.ALIGNMENT.ALIGN_RIGHT : obj.Alignment;
+                obj.PageSign = string.IsNullOrEmpty(obj.PageSign) ? SEnum.PAGESIGN.PAGESIGN_LAST : obj.PageSign;
                 Sign(input, output, cert, dteSign, obj);
                 return;
             }
@@ -73,11 +73,11 @@ namespace EvvoFen.Signing
                 {
                     var chain = BuildChain(cert);
                     var sig = stamper.SignatureAppearance;
-                    var objCopy = new objFile { Alignment = "ALIGN_LEFT", PageSign = "PAGESIGN_ALL" };
+                    var objCopy = new objFile { Alignment = SEnum.ALIGNMENT.ALIGN_LEFT, PageSign = SEnum.PAGESIGN.PAGESIGN_ALL };
                     SetSigPosition(sig, reader.AcroFields.GetSignatureNames().Count, reader, objCopy);
                     SetSigText(sig, chain, dteSign, objCopy);
-                    objGoc.Alignment = "ALIGN_LEFT";
-                    objGoc.PageSign = "PAGESIGN_ALL";
+                    objGoc.Alignment = SEnum.ALIGNMENT.ALIGN_LEFT;
+                    objGoc.PageSign = SEnum.PAGESIGN.PAGESIGN_ALL;
                     SetSigCryptoFromX509(sig, cert, chain, objGoc);
                 }
             }
@@ -242,9 +242,9 @@ namespace EvvoFen.Signing
             // Any other value takes the No_Hide form.
             return obj.DisplaySignDate switch
             {
-                "No_Hide" => string.Format(SigTextFormat_No_Hide, signedBy, dteServer.ToString("dd/MM/yyyy HH:mm:ss")),
-                "Hide_Hour_Sign" => string.Format(SigTextFormat_Hide_Hour_Sign, signedBy, dteServer.ToString("dd/MM/yyyy")),
-                "Hide_All" => string.Format(SigTextFormat_Hide_All, signedBy),
+                SEnum.HienThiNgayKy.KHONG_AN => string.Format(SigTextFormat_No_Hide, signedBy, dteServer.ToString("dd/MM/yyyy HH:mm:ss")),
+                SEnum.HienThiNgayKy.AN_GIO_KY => string.Format(SigTextFormat_Hide_Hour_Sign, signedBy, dteServer.ToString("dd/MM/yyyy")),
+                SEnum.HienThiNgayKy.AN_TOAN_BO => string.Format(SigTextFormat_Hide_All, signedBy),
                 _ => string.Format(SigTextFormat_No_Hide, signedBy, dteServer.ToString("dd/MM/yyyy HH:mm:ss")),
             };
         }
@@ -284,13 +284,13 @@ namespace EvvoFen.Signing
             {
                 switch (obj.Alignment)
                 {
-                    case "ALIGN_LEFT":
+                    case SEnum.ALIGNMENT.ALIGN_LEFT:
                         llx = 20f;
                         lly = 45 * (oldSigCount / 5);
                         urx = llx + 210;
                         ury = lly + 35;
                         break;
-                    case "ALIGN_RIGHT":
+                    case SEnum.ALIGNMENT.ALIGN_RIGHT:
                         llx = reader.GetPageSize(1).GetRight(210);
                         lly = 45 * (oldSigCount / 5);
                         urx = llx + 210;
@@ -311,15 +311,15 @@ namespace EvvoFen.Signing
                 myRect.BackgroundColor = new BaseColor(255, 255, 0);
             }
 
-            if (obj.PageSign == "PAGE_LAST" || AttemptConvertInt(obj.PageSign) > 0)
+            if (obj.PageSign == SEnum.PAGESIGN.PAGESIGN_LAST || AttemptConvertInt(obj.PageSign) > 0)
             {
                 sig.SetVisibleSignature(myRect, pageCount, null);
             }
-            else if (obj.PageSign == "PAGE_FIRST")
+            else if (obj.PageSign == SEnum.PAGESIGN.PAGESIGN_FIRST)
             {
                 sig.SetVisibleSignature(myRect, 1, null);
             }
-            else if (obj.PageSign == "PAGESIGN_ALL")
+            else if (obj.PageSign == SEnum.PAGESIGN.PAGESIGN_ALL)
             {
                 sig.SetVisibleSignature(myRect, 1, null);
             }

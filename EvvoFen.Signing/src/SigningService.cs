@@ -62,19 +62,19 @@ namespace EvvoFen.Signing
         {
             if (obj == null)
             {
-                LogReason(LogLevel.Warning, "SIGN_INVALID_INPUT", obj: null, human: "Dữ liệu đầu vào không hợp lệ!");
-                return Error("Dữ liệu đầu vào không hợp lệ!");
+                LogReason(LogLevel.Warning, SignLogReasons.SignInvalidInput, obj: null, human: ErrorMessages.InputDataInvalid);
+                return Error(ErrorMessages.InputDataInvalid);
             }
 
-            LogReason(LogLevel.Information, "SIGN_START", obj, "bắt đầu ký");
+            LogReason(LogLevel.Information, SignLogReasons.SignStart, obj, "bắt đầu ký");
             var sw = Stopwatch.StartNew();
             long mark = 0;
             long Lap() { var now = sw.ElapsedMilliseconds; var d = now - mark; mark = now; return d; }
 
             if (!CheckExtension(GetValueToString(obj.Extension)))
             {
-                LogReason(LogLevel.Warning, "SIGN_UNSUPPORTED_FORMAT", obj, "Chỉ hỗ trợ ký file định dạng pdf, xml");
-                return Error("Chỉ hỗ trợ ký file định dạng pdf, xml");
+                LogReason(LogLevel.Warning, SignLogReasons.SignUnsupportedFormat, obj, ErrorMessages.UnsupportedFileFormat);
+                return Error(ErrorMessages.UnsupportedFileFormat);
             }
 
             for (var i = 0; i < MaxSelectionAttempts; i++)
@@ -85,10 +85,10 @@ namespace EvvoFen.Signing
                 var cert = AcquireCert(obj, appCode, selections);
                 if (cert == null)
                 {
-                    LogReason(LogLevel.Warning, "SIGN_NO_CERT", obj, "Chưa chọn chữ ký số!");
-                    return Error("Chưa chọn chữ ký số!");
+                    LogReason(LogLevel.Warning, SignLogReasons.SignNoCert, obj, ErrorMessages.NoCertificateSelected);
+                    return Error(ErrorMessages.NoCertificateSelected);
                 }
-                LogReason(LogLevel.Information, "SIGN_CERT_ACQUIRED", obj, $"chọn chứng thư xong ({Lap()}ms)", cert);
+                LogReason(LogLevel.Information, SignLogReasons.SignCertAcquired, obj, $"chọn chứng thư xong ({Lap()}ms)", cert);
 
                 obj.SerialNumber = GetValueToString(obj.SerialNumber).Trim().ToUpper();
                 obj.Taxcode = GetValueToString(obj.Taxcode).Trim().ToUpper();
@@ -102,23 +102,23 @@ namespace EvvoFen.Signing
 
                 if (!ComputeTaxcodeValid(obj, cert))
                 {
-                    LogReason(LogLevel.Warning, "SIGN_MST_MISMATCH", obj, "Thông tin mã số thuế trong chứng thư không khớp với thông tin đã đăng ký.", cert);
-                    return Error("Thông tin mã số thuế trong chứng thư không khớp với thông tin đã đăng ký.");
+                    LogReason(LogLevel.Warning, SignLogReasons.SignMstMismatch, obj, ErrorMessages.CertificateTaxcodeMismatch, cert);
+                    return Error(ErrorMessages.CertificateTaxcodeMismatch);
                 }
 
                 var isTt78 = AttemptConvertBool(obj.isTT78);
 
                 if (((!isSerialNumberValid && !isTt78 && GetValueToString(obj.SerialNumber).Trim().Length > 0) ||
-                    (!isSerialNumberValid && isTt78)) && appCode != "SOHOA")
+                    (!isSerialNumberValid && isTt78)) && appCode != AppCodes.SOHOA)
                 {
-                    LogReason(LogLevel.Warning, "SIGN_SERIAL_MISMATCH", obj, "Thông tin chứng thư không đúng thông tin đã đăng ký.", cert);
-                    return Error("Thông tin chứng thư không đúng thông tin đã đăng ký.");
+                    LogReason(LogLevel.Warning, SignLogReasons.SignSerialMismatch, obj, ErrorMessages.CertificateInfoMismatch, cert);
+                    return Error(ErrorMessages.CertificateInfoMismatch);
                 }
                 else
                 {
                     if (cert.NotAfter.Date < DateTime.Now.Date)
                     {
-                        LogReason(LogLevel.Warning, "SIGN_CERT_EXPIRED", obj, "Thông tin chứng thư đã hết hạn.\r\nĐề nghị kiểm tra lại.", cert);
+                        LogReason(LogLevel.Warning, SignLogReasons.SignCertExpired, obj, ErrorMessages.CertificateExpired, cert);
                         // Drop the cached signing certificate so the next pick re-fetches fresh certificates.
                         _certificateProvider.InvalidateSigningCache();
                     }
@@ -127,12 +127,12 @@ namespace EvvoFen.Signing
                         var dateServer = _timeProvider.Resolve(ParseSignDate(GetValueToString(obj.DateSign)), obj);
                         if (dateServer.Year < 1990)
                         {
-                            LogReason(LogLevel.Warning, "SIGN_DATE_INVALID", obj, "Ngày ký không hợp lệ.");
-                            return Error("Ngày ký không hợp lệ.");
+                            LogReason(LogLevel.Warning, SignLogReasons.SignDateInvalid, obj, ErrorMessages.SignDateInvalid);
+                            return Error(ErrorMessages.SignDateInvalid);
                         }
 
                         obj.Content = DecodeContent(GetValueToString(obj.Content));
-                        LogReason(LogLevel.Information, "SIGN_DECODED", obj, $"giải nội dung xong ({Lap()}ms)");
+                        LogReason(LogLevel.Information, SignLogReasons.SignDecoded, obj, $"giải nội dung xong ({Lap()}ms)");
 
                         obj.hashAlgorithmXml = "";
                         obj.hashAlgorithm = "";
@@ -142,21 +142,21 @@ namespace EvvoFen.Signing
                         {
                             signed = SignWithRetryOnce(obj, cert, dateServer, appCode);
                         }
-                        catch (InvalidOperationException e) when (e.Message == "Thiếu file ảnh chữ ký số")
+                        catch (InvalidOperationException e) when (e.Message == ErrorMessages.SignatureImageMissing)
                         {
-                            LogReason(LogLevel.Warning, "SIGN_IMAGE_MISSING", obj, "Thiếu file ảnh chữ ký số", cert);
-                            return Error("Thiếu file ảnh chữ ký số");
+                            LogReason(LogLevel.Warning, SignLogReasons.SignImageMissing, obj, ErrorMessages.SignatureImageMissing, cert);
+                            return Error(ErrorMessages.SignatureImageMissing);
                         }
-                        LogReason(LogLevel.Information, "SIGN_ENGINE_DONE", obj, $"engine ký xong ({Lap()}ms)", cert);
+                        LogReason(LogLevel.Information, SignLogReasons.SignEngineDone, obj, $"engine ký xong ({Lap()}ms)", cert);
 
                         if (string.IsNullOrEmpty(signed))
                         {
-                            LogReason(LogLevel.Error, "SIGN_ENGINE_ERROR", obj, "Dữ liệu đầu vào không hợp lệ!", cert);
-                            return Error("Dữ liệu đầu vào không hợp lệ!");
+                            LogReason(LogLevel.Error, SignLogReasons.SignEngineError, obj, ErrorMessages.InputDataInvalid, cert);
+                            return Error(ErrorMessages.InputDataInvalid);
                         }
 
                         _certificateProvider.RememberSigningCertificate(cert);
-                        LogReason(LogLevel.Information, "SIGN_SUCCESS", obj, SignSuccessDescription, cert);
+                        LogReason(LogLevel.Information, SignLogReasons.SignSuccess, obj, SignSuccessDescription, cert);
                         var outputData = new objOuput
                         {
                             IdSession = GetValueToString(obj.IdSession),
@@ -170,18 +170,18 @@ namespace EvvoFen.Signing
                             ? BuildChungThu(cert, unitNameSign)
                             : null;
 
-                        return new HandlerResult("success", SignSuccessDescription, outputData, chungThu);
+                        return new HandlerResult(StatusApi.Success, SignSuccessDescription, outputData, chungThu);
                     }
                 }
             }
 
-            LogReason(LogLevel.Warning, "SIGN_NO_CERT", obj, "Chưa chọn chữ ký số!");
-            return Error("Chưa chọn chữ ký số!");
+            LogReason(LogLevel.Warning, SignLogReasons.SignNoCert, obj, ErrorMessages.NoCertificateSelected);
+            return Error(ErrorMessages.NoCertificateSelected);
         }
 
         private X509Certificate2 AcquireCert(objFile obj, string appCode, IReadOnlyList<X509Certificate2> selections)
         {
-            if (appCode == "SOHOA"
+            if (appCode == AppCodes.SOHOA
                 && GetValueToString(obj.SerialNumber).Trim().Length > 0
                 && selections != null
                 && selections.Count > 0)
@@ -297,14 +297,14 @@ namespace EvvoFen.Signing
             {
                 return SignOnce(obj, cert, dateServer, appCode);
             }
-            catch (InvalidOperationException e) when (e.Message == "Thiếu file ảnh chữ ký số")
+            catch (InvalidOperationException e) when (e.Message == ErrorMessages.SignatureImageMissing)
             {
                 // Non-retryable precondition failure — bubble to the caller for the SIGN_IMAGE_MISSING reason code.
                 throw;
             }
             catch
             {
-                LogReason(LogLevel.Warning, "SIGN_ENGINE_RETRY", obj, "engine thử lại", cert);
+                LogReason(LogLevel.Warning, SignLogReasons.SignEngineRetry, obj, "engine thử lại", cert);
                 return SignOnce(obj, cert, dateServer, appCode);
             }
         }
@@ -504,7 +504,7 @@ namespace EvvoFen.Signing
 
         private static HandlerResult Error(string message)
         {
-            return new HandlerResult("error", message, null, null);
+            return new HandlerResult(StatusApi.Error, message, null, null);
         }
     }
 }
