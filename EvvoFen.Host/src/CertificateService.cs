@@ -84,20 +84,20 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
         }
         catch (Exception ex)
         {
-            _logger.Log(LogLevel.Error, new EventId(0, "CERT_ERROR"), ex, "[Cert][{ReasonCode}]", "CERT_ERROR");
-            return new HandlerResult("error", "Chưa chọn chữ ký số!", null, null);
+            _logger.Log(LogLevel.Error, new EventId(0, SignLogReasons.CertError), ex, "[Cert][{ReasonCode}]", SignLogReasons.CertError);
+            return new HandlerResult(StatusApi.Error, ErrorMessages.NoCertificateSelected, null, null);
         }
 
         if (selections.Count == 0)
         {
-            _logger.Log(LogLevel.Warning, new EventId(0, "CERT_NOT_FOUND"), "[Cert][{ReasonCode}]", "CERT_NOT_FOUND");
+            _logger.Log(LogLevel.Warning, new EventId(0, SignLogReasons.CertNotFound), "[Cert][{ReasonCode}]", SignLogReasons.CertNotFound);
         }
 
         var selected = _uiSelector(selections);
         if (selected == null)
-            return new HandlerResult("error", "Chưa chọn chữ ký số!", null, null);
+            return new HandlerResult(StatusApi.Error, ErrorMessages.NoCertificateSelected, null, null);
 
-        return new HandlerResult("success", "", null, BuildChungThu(selected));
+        return new HandlerResult(StatusApi.Success, "", null, BuildChungThu(selected));
     }
 
     // === Pure logic — test được không cần Windows Store ===

@@ -24,7 +24,7 @@ internal static class Program
 
         using var loggerFactory = LoggingBootstrap.Build(shipper, minLevel);
         var log = loggerFactory.CreateLogger("app");
-        log.LogInformation("[app][{ReasonCode}] v={Version}", "APP_START", UpdateService.GetInstalledVersion() ?? "");
+        log.LogInformation("[app][{ReasonCode}] v={Version}", SignLogReasons.AppStart, UpdateService.GetInstalledVersion() ?? "");
 
         _ = UpdateService.CheckInBackgroundAsync(loggerFactory.CreateLogger("UpdateService"));
 

@@ -36,16 +36,16 @@ public sealed class ServerTimeProvider : ISigningTimeProvider, IDisposable
         {
             var body = _http.GetStringAsync(_url).GetAwaiter().GetResult();
             var local = TimeZoneInfo.ConvertTimeFromUtc(ParseUtc(body), TimeZoneInfo.Local);
-            _logger.Log(LogLevel.Information, new EventId(0, "SIGN_TIME_OK"),
+            _logger.Log(LogLevel.Information, new EventId(0, SignLogReasons.SignTimeOk),
                 "[SignTime][{ReasonCode}] session={Session} mst={Mst} — lấy giờ server OK",
-                "SIGN_TIME_OK", session, mst);
+                SignLogReasons.SignTimeOk, session, mst);
             return local;
         }
         catch (Exception ex)
         {
-            _logger.Log(LogLevel.Warning, new EventId(0, "SIGN_TIME_FALLBACK"), ex,
+            _logger.Log(LogLevel.Warning, new EventId(0, SignLogReasons.SignTimeFallback), ex,
                 "[SignTime][{ReasonCode}] session={Session} mst={Mst} — call API lỗi → dùng signDate FE",
-                "SIGN_TIME_FALLBACK", session, mst);
+                SignLogReasons.SignTimeFallback, session, mst);
             return fallback;
         }
     }

@@ -1,3 +1,4 @@
+using EvvoFen.Contracts;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Velopack;
@@ -30,9 +31,9 @@ internal static class UpdateService
         }
         catch (Exception ex)
         {
-            (logger ?? NullLogger.Instance).Log(LogLevel.Warning, new EventId(0, "AUTOUPDATE_FAILED"), ex,
+            (logger ?? NullLogger.Instance).Log(LogLevel.Warning, new EventId(0, SignLogReasons.AutoUpdateFailed), ex,
                 "[Update][{ReasonCode}] v={Version}",
-                "AUTOUPDATE_FAILED", GetInstalledVersion() ?? "");
+                SignLogReasons.AutoUpdateFailed, GetInstalledVersion() ?? "");
         }
     }
 

@@ -1,4 +1,5 @@
 using Fleck;
+using EvvoFen.Contracts;
 using EvvoFen.Protocol;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -26,7 +27,7 @@ public sealed class WebSocketHost : IDisposable
 
     internal void HandleSocketError(Exception ex)
     {
-        _logger.Log(LogLevel.Warning, new EventId(0, "WS_ERROR"), ex, "[WebSocket][{ReasonCode}]", "WS_ERROR");
+        _logger.Log(LogLevel.Warning, new EventId(0, SignLogReasons.WsError), ex, "[WebSocket][{ReasonCode}]", SignLogReasons.WsError);
     }
 
     public void Start()

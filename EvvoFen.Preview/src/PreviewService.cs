@@ -26,12 +26,12 @@ public sealed class PreviewService : IPreviewHandler, IDisposable
 
     public HandlerResult ViewInvoice(objFile data, string appCode, string svcName)
     {
-        return new HandlerResult("error", "Chức năng xem trước hoá đơn không còn hỗ trợ trên EvvoFen.", null, null);
+        return new HandlerResult(StatusApi.Error, ErrorMessages.ViewInvoiceNotSupported, null, null);
     }
 
     public HandlerResult PrintFileHtml(string svcName, objFile data)
     {
-        return new HandlerResult("error", "Chức năng in file html chưa được hỗ trợ.", null, null);
+        return new HandlerResult(StatusApi.Error, ErrorMessages.PrintFileHtmlNotSupported, null, null);
     }
 
     public HandlerResult ConvertToPdf(objFile data, string appCode, string svcName)
@@ -40,16 +40,16 @@ public sealed class PreviewService : IPreviewHandler, IDisposable
         // conversion.
         if (data == null || string.IsNullOrEmpty(data.Content))
         {
-            return new HandlerResult("error", FileNotFoundDescription, null, null);
+            return new HandlerResult(StatusApi.Error, FileNotFoundDescription, null, null);
         }
         try
         {
             var output = ConvertHtmlToPdfBase64(data.Content, data.paper_size);
-            return new HandlerResult("success", "", new objOuput { Content = output }, null);
+            return new HandlerResult(StatusApi.Success, "", new objOuput { Content = output }, null);
         }
         catch
         {
-            return new HandlerResult("error", FileNotFoundDescription, null, null);
+            return new HandlerResult(StatusApi.Error, FileNotFoundDescription, null, null);
         }
     }
 
