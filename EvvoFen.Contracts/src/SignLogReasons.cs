@@ -4,7 +4,7 @@ using System.Linq;
 namespace EvvoFen.Contracts
 {
     /// <summary>
-    /// Mã reason chuẩn cho log khi ký. Phụ huynh dùng pattern: log.Log("signError", BuildMessage(Reason, svc, session, ctx..., human: "..."))
+    /// Mã reason chuẩn cho log khi ký. Nơi gọi dùng pattern: log.Log("signError", BuildMessage(Reason, svc, session, ctx..., human: "..."))
     /// → UI Home tự map ra thông báo tiếng Việt.
     /// </summary>
     public static class SignLogReasons
@@ -56,7 +56,7 @@ namespace EvvoFen.Contracts
         public const string WsError = "WS_ERROR";
 
         // === Dispatcher catch-all ===
-        /// <summary>Sự kiện exception bắt ở Dispatcher (catch-all cho verb chưa hoàn toàn phase hoặc lỗi bất ngờ).</summary>
+        /// <summary>Sự kiện exception bắt ở Dispatcher (catch-all cho lỗi bất ngờ).</summary>
         public const string DispatchError = "DISPATCH_ERROR";
         /// <summary>Sự kiện exception khi chuyển HTML→PDF.</summary>
         public const string ConvertError = "CONVERT_ERROR";

@@ -56,9 +56,9 @@ namespace EvvoFen.Contracts
         public string? isTimeStamp { get; set; }
         public string? hashAlgorithm { get; set; }
         public string? hashAlgorithmXml { get; set; }
-        // 1. Bổ sung trong objFile cho luồng ký
+        // Bổ sung trong objFile cho luồng ký
         public string? is_not_check_expired { get; set; }
-        //2. bổ sung cho luồng in
+        // Bổ sung cho luồng in
         public string? name_printer { get; set; }
         public string? number_print { get; set; }
         public string? paper_size { get; set; }

@@ -176,8 +176,8 @@ public sealed class CertificateService : ICertificateProvider, ICertificateHandl
         if (!string.IsNullOrEmpty(cert.FriendlyName)) return cert.FriendlyName;
         var parts = Regex.Split(subject, "CN=");
         if (parts.Length <= 1) return "";
-        var parts2 = Regex.Split(parts[1].Trim(), ",");
-        return parts2.Length > 0 ? parts2[0].Trim() : "";
+        var cnParts = Regex.Split(parts[1].Trim(), ",");
+        return cnParts.Length > 0 ? cnParts[0].Trim() : "";
     }
 
     /// <summary>
